@@ -376,10 +376,10 @@ namespace DeskPet
                 double dx = currentPosition.X - clickPosition.X;
                 double dy = currentPosition.Y - clickPosition.Y;
 
-                // The drag distance in canvas pixels is divided by the scale. At 0.5, a 10-pixel
-                // drag changes the stored offset by 20.
-                imgLeft = dragStartLeft + (int)(dx / imgScale);
-                imgTop = dragStartTop + (int)(dy / imgScale);
+                // The offset is in plain pixels, as the preview and the pet place it, so it
+                // changes by the drag distance itself at any scale.
+                imgLeft = dragStartLeft + (int)dx;
+                imgTop = dragStartTop + (int)dy;
 
                 if (petImageInPreview != null)
                 {

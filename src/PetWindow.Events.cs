@@ -236,10 +236,10 @@ namespace DeskPet
                     {
                         string scaleStr = viewNode.Attributes["scale"].Value;
                         // Scale is written with the invariant culture, so it is read the same way;
-                        // values are clamped to 0.1 to 2.0, so 5 becomes 2.0.
+                        // values are clamped to the slider's 0.1 to 3.0, so 5 becomes 3.0.
                         imgScale = Convert.ToDouble(scaleStr, CultureInfo.InvariantCulture);
                         if (imgScale < 0.1) imgScale = 0.1;
-                        if (imgScale > 2.0) imgScale = 2.0;
+                        if (imgScale > 3.0) imgScale = 3.0;
                     }
                 }
                 catch (Exception)
