@@ -6,22 +6,22 @@ public class StorePromptServiceTests
 {
     private sealed class TestHost : IStorePromptHost
     {
+        private readonly int readyAfter;
         private int readyReads;
 
         public TestHost(string stateFolder, int readyAfter)
         {
             StateFolder = stateFolder;
-            ReadyAfter = readyAfter;
+            this.readyAfter = readyAfter;
         }
 
-        public int ReadyAfter { get; }
         public List<string> Questions { get; } = new();
         public string StoreProductId => "TEST";
         public string StateFolder { get; }
         public string LanguageCode { get; set; } = "";
         public string AppTitle => "DeskPet";
         public IntPtr OwnerHandle => new IntPtr(1);
-        public bool IsOwnerReady => ++readyReads > ReadyAfter;
+        public bool IsOwnerReady => ++readyReads > readyAfter;
 
         public bool AskYesNo(string message)
         {
