@@ -553,7 +553,7 @@ namespace DeskPet
                     customRestoreLeft = imgLeft;
                     customRestoreTop = imgTop;
                 }
-                catch { }
+                catch { ShowPreview(); }
             }
         }
 
