@@ -71,7 +71,7 @@ namespace DeskPet
 
         /// <summary>
         /// Builds a new tray menu each time it is called, so localized text stays current; the old
-        /// menu is simply replaced on the NotifyIcon.
+        /// menu is disposed and replaced on the NotifyIcon.
         /// </summary>
         private void CreateNotifyIconContextMenu()
         {
@@ -201,6 +201,7 @@ namespace DeskPet
             contextMenu.Items.Add(exitItem);
 
             // NotifyIconにコンテキストメニューを設定
+            notifyIcon.ContextMenuStrip?.Dispose();
             notifyIcon.ContextMenuStrip = contextMenu;
         }
     }
