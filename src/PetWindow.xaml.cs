@@ -89,10 +89,14 @@ namespace DeskPet
                     stream.Position = 0;
 
                     // The bundled PNG is turned into a GDI bitmap and then an icon handle, because
-                    // NotifyIcon only takes a System.Drawing.Icon.
-                    var bitmap = new System.Drawing.Bitmap(stream);
-                    var icon = bitmap.GetHicon();
-                    notifyIcon.Icon = System.Drawing.Icon.FromHandle(icon);
+                    // NotifyIcon only takes a System.Drawing.Icon. The icon keeps its own copy of
+                    // the handle, so the bitmap and the first handle are released here.
+                    using (var bitmap = new System.Drawing.Bitmap(stream))
+                    {
+                        var icon = bitmap.GetHicon();
+                        notifyIcon.Icon = (System.Drawing.Icon)System.Drawing.Icon.FromHandle(icon).Clone();
+                        DestroyIcon(icon);
+                    }
                 }
             }
             catch
