@@ -1,7 +1,6 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Markup;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
@@ -15,7 +14,7 @@ namespace DeskPet
     /// <summary>
     /// PetWindow.xaml の相互作用ロジック
     /// </summary>
-    public partial class PetWindow : Window, IComponentConnector
+    public partial class PetWindow : Window
     {
         // 初期位置 ※設定ファイルがない場合に使用
         public static int imgLeftDef = 0;
