@@ -78,10 +78,6 @@ namespace DeskPet
             // 新しいコンテキストメニューを作成
             System.Windows.Forms.ContextMenuStrip contextMenu = new System.Windows.Forms.ContextMenuStrip();
 
-            contextMenu.Opening += (sender, e) =>
-            {
-            };
-
             // コンテキストメニューが閉じられたときの処理
             contextMenu.Closed += (sender, e) =>
             {
