@@ -194,12 +194,7 @@ namespace DeskPet
                 // used. Any registry or decode failure falls back to the same colour.
                 if (!string.IsNullOrEmpty(wallpaper) && System.IO.File.Exists(wallpaper))
                 {
-                    var bmpImage = new WpfImage
-                    {
-                        Source = new BitmapImage(new Uri(wallpaper)),
-                        Stretch = Stretch.Fill
-                    };
-                    PreviewCanvas.Background = new ImageBrush(bmpImage.Source)
+                    PreviewCanvas.Background = new ImageBrush(new BitmapImage(new Uri(wallpaper)))
                     {
                         Stretch = Stretch.Fill
                     };
@@ -561,7 +556,7 @@ namespace DeskPet
         {
             if (!isFormLoaded) return;
 
-            imgScale = (double)SliderScale.Value / 100;
+            imgScale = SliderScale.Value / 100;
             TextBlockScale.Text = LocalizationHelper.GetString("ScalePercent", (int)SliderScale.Value);
             ShowPreview();
         }
