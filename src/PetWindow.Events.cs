@@ -273,25 +273,25 @@ namespace DeskPet
                 xml.AppendChild(root);
 
                 // viewタグの作成
-                XmlElement settings = xml.CreateElement("view");
+                XmlElement view = xml.CreateElement("view");
                 XmlAttribute attr = xml.CreateAttribute("file");
                 // A null path is stored as an empty string; on the next load it fails File.Exists
                 // and the bundled image is used.
                 attr.Value = iconFilePath ?? string.Empty;
-                settings.Attributes.Append(attr);
+                view.Attributes.Append(attr);
                 XmlAttribute left = xml.CreateAttribute("left");
                 left.Value = imgLeft.ToString();
-                settings.Attributes.Append(left);
+                view.Attributes.Append(left);
                 XmlAttribute top = xml.CreateAttribute("top");
                 top.Value = imgTop.ToString();
-                settings.Attributes.Append(top);
+                view.Attributes.Append(top);
                 XmlAttribute lang = xml.CreateAttribute("lang");
                 lang.Value = Program.language;
-                settings.Attributes.Append(lang);
+                view.Attributes.Append(lang);
                 XmlAttribute scaleAttr = xml.CreateAttribute("scale");
                 scaleAttr.Value = imgScale.ToString(CultureInfo.InvariantCulture);
-                settings.Attributes.Append(scaleAttr);
-                root.AppendChild(settings);
+                view.Attributes.Append(scaleAttr);
+                root.AppendChild(view);
 
                 // XMLファイルに保存（アトミック書き込み: 一時ファイル → Fsync → 置換）
                 string finalPath = Program.settingFile;
